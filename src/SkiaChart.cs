@@ -185,9 +185,8 @@ namespace ElvaTro.UX
                 var previousPointBuffer = new DoubleBuffer<SKPoint>();
                 SKPoint previousPoint = default;
                 rows = data.ToObject<float[]>();
-                // The path is built but never drawn or disposed; only the DrawLine calls reach the
-                // canvas.
-                var path = new SKPath()
+                // The closed path fills the area between the line and the bottom edge.
+                using var path = new SKPath()
                 {
                     FillType = SKPathFillType.EvenOdd,
                 };
@@ -248,6 +247,7 @@ namespace ElvaTro.UX
                 }
                 path.LineTo(imageInfo.Width, 0);
                 path.Close();
+                canvas.DrawPath(path, fillPaint);
             }
             
 
