@@ -14,6 +14,7 @@ namespace ElvaTro.UX
         private string _json;
 
         private Color _secondaryColor;
+        private Texture2D _texture;
         #region Constructor
 
         public SkiaChart()
@@ -127,8 +128,9 @@ namespace ElvaTro.UX
             // the extreme points do not sit on the edge. For values 0..10 with 5 points: step 2,
             // scale -2..12.
             var rowCount = datas.Max(x => x.Count);
-            // If every value is equal, range is zero, so no padding is added and later divisions
-            // by range give NaN or infinity.
+            // If every value is equal, range is zero; a range of rowCount pads one unit on each end
+            // instead, so the points sit in the middle.
+            if (range == 0) range = rowCount;
             max += range / rowCount;
             min -= range / rowCount;
             range = max - min;
@@ -251,8 +253,11 @@ namespace ElvaTro.UX
             }
             
 
-            var texture = imageInfo.ToTexture2D(surface);
-            _chartContainer.style.backgroundImage = new(texture);
+            // The previous texture is destroyed, as Unity frees a texture's native memory only then.
+            if (_texture != null)
+                UnityEngine.Object.Destroy(_texture);
+            _texture = imageInfo.ToTexture2D(surface);
+            _chartContainer.style.backgroundImage = new(_texture);
         }
         #endregion
 

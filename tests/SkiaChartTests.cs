@@ -59,6 +59,11 @@ public class SkiaChartTests
         Assert.Equal(new byte[] { 255, 0, 0, 255 }, Pixel(texture, 180, 136));
         Assert.Equal(new byte[] { 0, 0, 0, 0 }, Pixel(texture, 180, 190));
         Assert.Equal(200, Pixel(texture, 180, 120)[3]);
+
+        // Equal values pad one unit on each end and sit in the middle.
+        (_, data, area) = LaidOut("[[5,5]]");
+        Assert.Equal(new[] { "4", "5", "6" }, Texts(data));
+        Assert.Equal(100, area.Children().Cast<Label>().Single().style.bottom);
     }
 
     [Fact]
@@ -118,6 +123,10 @@ public class SkiaChartTests
         Assert.Contains("[SkiaChart] Data is null or empty", Output(() => chart.Json = "[[]]"));
         Assert.Equal(6, data.Children().Count());
         Assert.Same(texture, area.style.backgroundImage.texture);
+        Assert.False(texture.destroyed);
+        chart.Json = Json;
+        Assert.True(texture.destroyed);
+        Assert.False(area.style.backgroundImage.texture.destroyed);
 
         area.layout = new Rect(40, 0, 9, 200);
         Assert.Contains("[SkiaChart] Width or height is NaN or less than 10", Output(() => chart.Json = "[[1,2]]"));

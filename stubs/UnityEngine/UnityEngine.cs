@@ -19,7 +19,13 @@ namespace UnityEngine
 
     public enum TextureFormat { RGBA32 }
 
-    public class Texture2D
+    public class Object
+    {
+        public bool destroyed { get; private set; }
+        public static void Destroy(Object obj) => obj.destroyed = true;
+    }
+
+    public class Texture2D : Object
     {
         private byte[] _data;
 
