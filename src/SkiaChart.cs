@@ -43,10 +43,9 @@ namespace ElvaTro.UX
 
         private void OnCustomStyleResolved(CustomStyleResolvedEvent evt)
         {
-            var secondaryColorValue = evt.customStyle.TryGetValue(new CustomStyleProperty<Color>("--chart-secondary-color"), out Color value) ? value : (Color?)null;
-            if (secondaryColorValue != null)
+            if (evt.customStyle.TryGetValue(new CustomStyleProperty<Color>("--chart-secondary-color"), out Color value))
             {
-                _secondaryColor = (Color)secondaryColorValue;
+                _secondaryColor = value;
             }
             Rebuild();
         }
@@ -199,11 +198,9 @@ namespace ElvaTro.UX
                 // exists.
                 if (data.Count != 1)
                 {
-                    var lineColorValue = customStyle.TryGetValue(new CustomStyleProperty<Color>($"--color-{k}"), out Color value) ? value : (Color?)null;
-
-                    if (lineColorValue != null)
+                    if (customStyle.TryGetValue(new CustomStyleProperty<Color>($"--color-{k}"), out Color value))
                     {
-                        paint.Color = ((Color)lineColorValue).ToSKColor();
+                        paint.Color = value.ToSKColor();
                     }else
                         paint.Color = resolvedStyle.color.ToSKColor();
                 }
