@@ -109,7 +109,7 @@ namespace ElvaTro.UX
             if (rows == null || rows.Length == 0)
             {
                 if (AllowWarning)
-                    ElvaTro.BIT4Log.Log<SkiaChart>("Data is null or empty", ConsoleColor.White);
+                    BIT4Log.Log<SkiaChart>("Data is null or empty", ConsoleColor.White);
                 return;
             }
 
@@ -147,11 +147,11 @@ namespace ElvaTro.UX
 
             // The scale labels were already rebuilt, so a chart area under 10 pixels still shows
             // the value scale without a texture.
-            if (!(!float.IsNaN(_chartContainer.layout.width) && _chartContainer.layout.width >= 10) ||
-                !(!float.IsNaN(_chartContainer.layout.height) && _chartContainer.layout.height >= 10))
+            if (float.IsNaN(_chartContainer.layout.width) || _chartContainer.layout.width < 10 ||
+                float.IsNaN(_chartContainer.layout.height) || _chartContainer.layout.height < 10)
             {
                 if (AllowWarning)
-                    ElvaTro.BIT4Log.Log<SkiaChart>("Width or height is NaN or less than 10",ConsoleColor.White);
+                    BIT4Log.Log<SkiaChart>("Width or height is NaN or less than 10",ConsoleColor.White);
                 return;
             }
 
